@@ -77,9 +77,9 @@ namespace CheopsWorkerService
 
     public static class Secrets
     {
-        public static readonly string KeyVaultUrl = "https://keyvault.example/";
-        public static readonly string KeyVaultClientId = "<key-vault-client-id>";
-        public static readonly string KeyVaultClientSecret = "<key-vault-client-secret>";
-        public static readonly string KeyVaultTenantId = "<key-vault-tenant-id>";
+        public static readonly string KeyVaultUrl = Environment.GetEnvironmentVariable("KeyVaultUrl") ?? "https://keyvault.example/";
+        public static readonly string KeyVaultClientId = Environment.GetEnvironmentVariable("KeyVaultClientId") ?? "<key-vault-client-id>";
+        public static readonly string KeyVaultClientSecret = Environment.GetEnvironmentVariable("KeyVaultClientSecret") ?? "<key-vault-client-secret>";
+        public static readonly string KeyVaultTenantId = Environment.GetEnvironmentVariable("KeyVaultTenantId") ?? "<key-vault-tenant-id>";
     }
 }

@@ -45,7 +45,7 @@ namespace CheopsWorkerService
 
                 // The file size limit is 1 * 1024 * 1024 * 1024 = 1,073,741,824 bytes. Rolling is
                 // off, so once log.txt reaches that size, further events are not written to it.
-                var logger = new LoggerConfiguration()
+                var logger = Log.Logger = new LoggerConfiguration()
                     .MinimumLevel.Information()
                     .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
                     .Enrich.FromLogContext()
