@@ -28,6 +28,7 @@ namespace StandIns
         static readonly Dictionary<string, Subscription> Subscriptions = new(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, List<object>> Sent = new(StringComparer.OrdinalIgnoreCase);
         static long sequenceNumber;
+        static Timer? lockTimer;
 
         class Entry
         {
@@ -59,7 +60,7 @@ namespace StandIns
             host.RegisterLinkProcessor(new LinkProcessor());
             host.Open();
             Program.Listen(Port, Route);
-            new Timer(_ => ExpireLocks(), null, 1000, 1000);
+            lockTimer = new Timer(_ => ExpireLocks(), null, 1000, 1000);
         }
 
         // Hands each connection to the AMQP listener ('A' starts the AMQP header) or to the admin API.
