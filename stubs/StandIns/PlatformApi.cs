@@ -29,13 +29,13 @@ namespace StandIns
                 }
                 var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
                 Program.Log("api", $"{method} /{path}: {body.Length} bytes");
+                var model = body.Length == 0 ? null : JsonNode.Parse(body);
                 lock (Received)
                 {
-                    Received.Add(new { method, path = "/" + path, body = body.Length == 0 ? null : JsonNode.Parse(body) });
+                    Received.Add(new { method, path = "/" + path, body = model });
                     if (path == "cheops/pushCostCodes")
                     {
-                        var model = JsonNode.Parse(body)!;
-                        var codes = GetCodes(model["ProjectId"]!.GetValue<int>());
+                        var codes = GetCodes(model!["ProjectId"]!.GetValue<int>());
                         foreach (var item in model["CostCodeItems"]!.AsArray())
                         {
                             codes.TryAdd(item!["CostReference"]!.GetValue<string>(), ++lastCostCodeId);

@@ -37,7 +37,6 @@ namespace StandIns
             public DateTime Enqueued;
             public DateTime LockedUntil;
             public int DeliveryCount;
-            public Message? Delivered;
         }
 
         class Subscription
@@ -47,7 +46,8 @@ namespace StandIns
             public object? Value;
             public int MaxDeliveryCount = 10;
             public readonly List<Entry> Available = new();
-            public readonly Dictionary<Guid, Entry> Locked = new();
+            // Keyed by the message each entry went out as, which its disposition hands back.
+            public readonly Dictionary<Message, Entry> Locked = new();
             public readonly List<SubscriptionEndpoint> Receivers = new();
         }
 
@@ -206,10 +206,8 @@ namespace StandIns
                 {
                     var entry = subscription.Available[0];
                     subscription.Available.RemoveAt(0);
-                    var lockToken = Guid.NewGuid();
                     entry.LockedUntil = DateTime.UtcNow + LockDuration;
                     entry.DeliveryCount++;
-                    subscription.Locked[lockToken] = entry;
                     receiver.Credit--;
                     var annotations = new MessageAnnotations();
                     annotations[new Symbol("x-opt-locked-until")] = entry.LockedUntil;
@@ -223,8 +221,8 @@ namespace StandIns
                         ApplicationProperties = entry.Message.ApplicationProperties,
                         BodySection = entry.Message.BodySection
                     };
-                    entry.Delivered = message;
-                    SendWithTag(receiver.Link, message, lockToken.ToByteArray());
+                    subscription.Locked[message] = entry;
+                    SendWithTag(receiver.Link, message, Guid.NewGuid().ToByteArray());
                 }
                 if (receiver.Link.IsDraining && subscription.Available.Count == 0)
                 {
@@ -278,9 +276,9 @@ namespace StandIns
             {
                 foreach (var subscription in Subscriptions.Values)
                 {
-                    foreach (var (token, entry) in subscription.Locked.Where(l => l.Value.LockedUntil < DateTime.UtcNow).ToList())
+                    foreach (var (message, entry) in subscription.Locked.Where(l => l.Value.LockedUntil < DateTime.UtcNow).ToList())
                     {
-                        subscription.Locked.Remove(token);
+                        subscription.Locked.Remove(message);
                         if (entry.DeliveryCount < subscription.MaxDeliveryCount)
                         {
                             subscription.Available.Insert(0, entry);
@@ -378,8 +376,7 @@ namespace StandIns
             {
                 lock (Sync)
                 {
-                    var token = subscription.Locked.FirstOrDefault(l => l.Value.Delivered == dispositionContext.Message).Key;
-                    if (!subscription.Locked.Remove(token, out var entry))
+                    if (!subscription.Locked.Remove(dispositionContext.Message, out var entry))
                     {
                         dispositionContext.Complete(new Error(new Symbol("com.microsoft:message-lock-lost")) { Description = "The lock on the message has expired." });
                         return;
