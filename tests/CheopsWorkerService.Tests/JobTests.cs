@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
 namespace CheopsWorkerService.Tests
@@ -69,8 +70,11 @@ namespace CheopsWorkerService.Tests
             var details = received.Where(r => (string?)r["path"] == "/cheops/pushCostDetails").SelectMany(r => r["body"]!["CheopsCosts"]!.AsArray()).ToList();
             var earthworks = details.Where(d => (string?)d!["CostReference"] == "100-10").ToList();
             Assert.Equal(new[] { 1000m, 500m, 800.75m }, earthworks.Select(d => (decimal)d!["CostFields"]!["Cost"]!));
-            Assert.Single(details.Select(d => (int)d!["WbsCodeId"]!).Where(id => id != (int)details[1]!["WbsCodeId"]!).Distinct());
-            Assert.NotEqual(0, (int)earthworks[0]!["WbsCodeId"]!);
+            using var api = new HttpClient();
+            api.DefaultRequestHeaders.Add("SyvetiaApiKey", StandIns.PlatformApi.ApiKey);
+            var wbsCodes = (await api.GetFromJsonAsync<JsonNode>("http://localhost:8080/cheops/getWbsCodesForProject/42"))!["Data"]!;
+            Assert.Equal(6, details.Count);
+            Assert.All(details, d => Assert.Equal((int)wbsCodes[(string)d!["CostReference"]!]!, (int)d["WbsCodeId"]!));
         }
 
         [Fact]
