@@ -88,6 +88,11 @@ namespace CheopsWorkerService
             }
             catch (Exception ex)
             {
+                // A failure before the logger above is built still goes to log.txt.
+                if (Log.Logger == Serilog.Core.Logger.None)
+                {
+                    Log.Logger = new LoggerConfiguration().WriteTo.File(Path.Join(builder.Environment.ContentRootPath, "log.txt")).CreateLogger();
+                }
                 Log.Error(ex, "service startup error");
             }
             finally

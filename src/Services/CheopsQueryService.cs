@@ -62,7 +62,7 @@ namespace CheopsWorkerService.Services
                 var filteredReportNos = reportNos
                     .Select(dateString => DateTime.ParseExact(dateString, "MMMyy", CultureInfo.InvariantCulture))
                     .Where(date => (filterDate == null || date > filterDate) && date < firstDayOfCurrentMonth)
-                    .Select(date => date.ToString("MMMyy").ToUpper())
+                    .Select(date => date.ToString("MMMyy", CultureInfo.InvariantCulture).ToUpper())
                     .ToList();
 
                 // The CTE totals Most_Likely_Value per period and project, split by type 'R' and
@@ -201,7 +201,7 @@ namespace CheopsWorkerService.Services
                 var filteredReportNos = reportNos
                     .Select(dateString => DateTime.ParseExact(dateString, "MMMyy", CultureInfo.InvariantCulture))
                     .Where(date => (filterDate == null || date > filterDate) && date < firstDayOfCurrentMonth)
-                    .Select(date => date.ToString("MMMyy").ToUpper())
+                    .Select(date => date.ToString("MMMyy", CultureInfo.InvariantCulture).ToUpper())
                     .ToList();
 
                 // Budget_Reference is matched to Cost_Reference. The WHERE test on BUDGET.Project
@@ -264,7 +264,7 @@ namespace CheopsWorkerService.Services
                     reportNos = periodStrings
                         .Select(dateString => DateTime.ParseExact(dateString, "MMMyy", CultureInfo.InvariantCulture))
                         .Where(date => filterDate == null || date > filterDate)
-                        .Select(date => date.ToString("MMMyy").ToUpper())
+                        .Select(date => date.ToString("MMMyy", CultureInfo.InvariantCulture).ToUpper())
                         .ToList();
                 }
 

@@ -76,6 +76,12 @@ namespace CheopsWorkerService.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "#cheops #worker Error when starting the listener for {ClientId}", _clientId);
+                // Like the Worker loop, a listener that fails to start ends the process with code 1,
+                // instead of leaving the service running without it.
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    Environment.Exit(1);
+                }
             }
         }
 
@@ -158,8 +164,11 @@ namespace CheopsWorkerService.Services
         public async Task StopListeningAsync()
         {
             _logger.LogInformation("#cheops #worker Queue listener stopping for client {ClientId}", _clientId);
-            // Requires StartListeningAsync to have created the processor.
-            await _processor.StopProcessingAsync();
+            // The processor is missing while StartListeningAsync has not yet created it.
+            if (_processor != null)
+            {
+                await _processor.StopProcessingAsync();
+            }
         }
     }
 }

@@ -31,6 +31,33 @@ namespace CheopsWorkerService.Tests
         }
 
         [Fact]
+        public async Task StartupFailuresAreLoggedAndAListenerThatCannotStartEndsTheProcess()
+        {
+            using (var noClientId = ServiceFixture.StartService(""))
+            {
+                Assert.True(noClientId.WaitForExit(30000));
+                Assert.Contains("ClientId not set", File.ReadAllText(ServiceFixture.ServiceLog));
+            }
+
+            // Longer than a subscription name may be, so the listener's setup throws.
+            using var listenerFails = ServiceFixture.StartService(new string('x', 51));
+            try
+            {
+                for (var waited = 0; waited < 300 && !(File.Exists(ServiceFixture.ServiceLog) && File.ReadAllText(ServiceFixture.ServiceLog).Contains("Error when starting the listener")); waited++)
+                {
+                    await Task.Delay(100);
+                }
+                // Well before the Worker's account check, 10 s after the start.
+                Assert.True(listenerFails.WaitForExit(5000));
+                Assert.Equal(1, listenerFails.ExitCode);
+            }
+            finally
+            {
+                listenerFails.Kill(true);
+            }
+        }
+
+        [Fact]
         public async Task OnlyThisClientsRequestsWithARequestTypeAreAnswered()
         {
             var otherClient = await service.SendAsync(new { ClientId = "other-client", RequestType = "testConnection" });

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
@@ -11,10 +10,7 @@ namespace CheopsWorkerService.Tests
         [Fact]
         public async Task ServiceStartedAsReadmeSaysCreatesItsSubscriptionAndAnswers()
         {
-            var src = Path.Combine(ServiceFixture.RepositoryRoot, "src");
-            var log = Path.Combine(src, "log.txt");
-            File.Delete(log);
-            using var process = Process.Start(new ProcessStartInfo("dotnet", "run --no-build") { WorkingDirectory = src, RedirectStandardOutput = true })!;
+            using var process = ServiceFixture.StartService();
             try
             {
                 await service.SubscriptionCreatedAsync("local-client");
@@ -25,7 +21,7 @@ namespace CheopsWorkerService.Tests
                 Assert.NotNull(reply);
                 Assert.Equal(correlationId, (string?)reply["sessionId"]);
                 Assert.Equal("", (string?)reply["body"]);
-                Assert.Contains("Queue listener started for client local-client", File.ReadAllText(log));
+                Assert.Contains("Queue listener started for client local-client", File.ReadAllText(ServiceFixture.ServiceLog));
             }
             finally
             {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -17,6 +18,7 @@ namespace CheopsWorkerService.Tests
     {
         public const string ClientId = "test-client";
         public static readonly string RepositoryRoot = FindRoot(AppContext.BaseDirectory);
+        public static readonly string ServiceLog = Path.Combine(RepositoryRoot, "src", "log.txt");
         readonly HttpClient http = new();
         readonly CancellationTokenSource stop = new();
         MessageListener listener = null!;
@@ -56,6 +58,18 @@ namespace CheopsWorkerService.Tests
         {
             await listener.StopListeningAsync();
             stop.Cancel();
+        }
+
+        /// <summary>Starts the service as the README does, in src/ with log.txt removed, optionally as another client.</summary>
+        public static Process StartService(string? clientId = null)
+        {
+            File.Delete(ServiceLog);
+            var start = new ProcessStartInfo("dotnet", "run --no-build") { WorkingDirectory = Path.GetDirectoryName(ServiceLog), RedirectStandardOutput = true };
+            if (clientId != null)
+            {
+                start.Environment["AppSettings__ClientId"] = clientId;
+            }
+            return Process.Start(start)!;
         }
 
         /// <summary>Sends a request to the request topic, as the platform does.</summary>
