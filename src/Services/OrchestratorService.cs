@@ -169,7 +169,7 @@ namespace CheopsWorkerService.Services
 
             var cheopsVariations = _cheopsQueryService.GetVariations(messageParticulars.CheopsProjectId);
 
-            var ProjData = new CheopsVariationSyncModel
+            var variationsData = new CheopsVariationSyncModel
             {
                 ProjectId = messageParticulars.SyvetiaProjectId,
                 Variations = cheopsVariations.Select(x => new CheopsVariationSyncItem
@@ -191,7 +191,7 @@ namespace CheopsWorkerService.Services
                 }).ToList()
             };
 
-            await _syvetiaService.PushVariations(ProjData);
+            await _syvetiaService.PushVariations(variationsData);
         }
 
         private async Task HandleProgressClaimSync(SyncMessageParticulars messageParticulars, DateTime today)
@@ -214,7 +214,7 @@ namespace CheopsWorkerService.Services
 
             foreach (var monthlyPcs in cheopsPcsByMonth)
             {
-                var PcData = new ProgressClaimsSyncModel
+                var progressClaimsData = new ProgressClaimsSyncModel
                 {
                     AsAtDate = monthlyPcs.Key,
                     Updates = monthlyPcs.Value.Select(x =>
@@ -254,7 +254,7 @@ namespace CheopsWorkerService.Services
                 };
 
                 // One push per group built above.
-                await _syvetiaService.PushProgressClaims(PcData, messageParticulars.SyvetiaProjectId);
+                await _syvetiaService.PushProgressClaims(progressClaimsData, messageParticulars.SyvetiaProjectId);
             }
         }
 
@@ -263,7 +263,7 @@ namespace CheopsWorkerService.Services
             //calculate the monthDayCount of the provided Report_No 
             // for example
             // Report_No = "Apr22" => monthDayCount = 30
-            // will return "2022-04-30" as ProjectDayCount.AsAtDate  
+            // will return "2022-04-30" as CheopsProjectCostSyncItem.AsAtDate  
             // AsAtDate type => DateTime
             // monthDayCount type => int
 
@@ -272,7 +272,7 @@ namespace CheopsWorkerService.Services
                 // Only properties typed exactly decimal become fields, keyed by property name;
                 // decimal? and other types are left out. GetType() reads the runtime type, so
                 // properties of a derived type are included.
-                var Fields = x.GetType()
+                var fields = x.GetType()
                     .GetProperties()
                     .Where(p => p.PropertyType == typeof(decimal))
                     .ToDictionary(p => p.Name, p => (decimal)p.GetValue(x));
@@ -280,10 +280,10 @@ namespace CheopsWorkerService.Services
                 // Report_No must match "MMMyy" with English month abbreviations. Any other value
                 // throws FormatException, which fails the whole cost push and the steps after it
                 // in SyncProjectCosts.
-                DateTime cutOffDate = DateTime.ParseExact(x.Report_No, "MMMyy", CultureInfo.InvariantCulture);
-                var monthDayCount = DateTime.DaysInMonth(cutOffDate.Year, cutOffDate.Month);
-                var cutOfReportDate = new DateTime(cutOffDate.Year, cutOffDate.Month, monthDayCount);
-                var mapped = new CheopsProjectCostSyncItem { AsAtDate = cutOfReportDate, Fields = Fields };
+                DateTime periodDate = DateTime.ParseExact(x.Report_No, "MMMyy", CultureInfo.InvariantCulture);
+                var monthDayCount = DateTime.DaysInMonth(periodDate.Year, periodDate.Month);
+                var cutOffDate = new DateTime(periodDate.Year, periodDate.Month, monthDayCount);
+                var mapped = new CheopsProjectCostSyncItem { AsAtDate = cutOffDate, Fields = fields };
                 return mapped;
             }).ToList();
 
@@ -370,8 +370,7 @@ namespace CheopsWorkerService.Services
         {
             // Maps each Cost_Reference to its WBS code id on the platform. Rows whose reference is
             // not in it are dropped without a log entry.
-            var wbsCodeIdQuery = await _syvetiaService.GetWbsCodesForProject(messageParticulars.SyvetiaProjectId);
-            var costCodesList = wbsCodeIdQuery;
+            var wbsCodeIds = await _syvetiaService.GetWbsCodesForProject(messageParticulars.SyvetiaProjectId);
             var costDetailList = _cheopsQueryService.GetCostDetails(messageParticulars.CheopsProjectId, messageParticulars.LastSyncDate);
 
             _logger.LogInformation("#cheops #worker Cost detail rows to sync: {RowCount} (Syvetia Project {SyvetiaProjectId}, Cheops Project {CheopsProjectId})", costDetailList.Count, messageParticulars.SyvetiaProjectId, messageParticulars.CheopsProjectId);
@@ -391,12 +390,12 @@ namespace CheopsWorkerService.Services
                 // All rows in a group share one Cost_Reference, so the lookup below gives the same
                 // result for each. Either every row is mapped and chained through this variable,
                 // or none is.
-                CheopsCostDetails? cheopsCostsListPrevious = null;
+                CheopsCostDetails? previousCheopsCosts = null;
                 foreach (var cheopsCosts in cheopsCostsList)
                 {
-                    if (costCodesList.TryGetValue(cheopsCosts.Cost_Reference, out var wbsCodeId))
+                    if (wbsCodeIds.TryGetValue(cheopsCosts.Cost_Reference, out var wbsCodeId))
                     {
-                        var cutOfReportDate = GetCutoffDateFromPeriod(cheopsCosts.Report_No);
+                        var cutOffDate = GetCutoffDateFromPeriod(cheopsCosts.Report_No);
 
                         // Revised Budget is Original Budget plus Revisions. Saving Overrun is
                         // budget minus estimated final cost, e.g. a 1,000 budget and 1,200 EFC
@@ -427,10 +426,10 @@ namespace CheopsWorkerService.Services
                         // Cost of 300. Only the earliest row in the fetched set takes its full
                         // value, so when the query is narrowed by LastSyncDate that row carries
                         // its cumulative figure.
-                        if (cheopsCostsListPrevious != null)
+                        if (previousCheopsCosts != null)
                         {
                             //1. calculate current month cost = this period ExcludedFromCostProgressClaims - past period ExcludedFromCostProgressClaims
-                            costFields.Add("Cost", cheopsCosts.Excluded_From_Cost_Progress_Claims - cheopsCostsListPrevious.Excluded_From_Cost_Progress_Claims);
+                            costFields.Add("Cost", cheopsCosts.Excluded_From_Cost_Progress_Claims - previousCheopsCosts.Excluded_From_Cost_Progress_Claims);
                         }
                         else
                         {
@@ -438,10 +437,10 @@ namespace CheopsWorkerService.Services
                             costFields.Add("Cost", cheopsCosts.Excluded_From_Cost_Progress_Claims);
                         }
 
-                        var mapped = new CheopsCostSyncItem { WbsCodeId = wbsCodeId, AsAtDate = cutOfReportDate, CostReference = cheopsCosts.Cost_Reference, Description = cheopsCosts.Description, CostFields = costFields };
+                        var mapped = new CheopsCostSyncItem { WbsCodeId = wbsCodeId, AsAtDate = cutOffDate, CostReference = cheopsCosts.Cost_Reference, Description = cheopsCosts.Description, CostFields = costFields };
 
                         cheopsCostDetailsList.Add(mapped);
-                        cheopsCostsListPrevious = cheopsCosts;
+                        previousCheopsCosts = cheopsCosts;
                     }
                 }
             }
@@ -471,21 +470,21 @@ namespace CheopsWorkerService.Services
         /// </summary>
         private async Task HandleRiskOpportunitiesSync(SyncMessageParticulars messageParticulars)
         {
-            var costDetailList = _cheopsQueryService.GetRiskOpportunities(messageParticulars.CheopsProjectId, messageParticulars.LastSyncDate);
+            var riskOpportunities = _cheopsQueryService.GetRiskOpportunities(messageParticulars.CheopsProjectId, messageParticulars.LastSyncDate);
 
-            _logger.LogInformation("#cheops #worker R&O rows to sync: {RowCount} (Syvetia Project {SyvetiaProjectId}, Cheops Project {CheopsProjectId})", costDetailList.Count, messageParticulars.SyvetiaProjectId, messageParticulars.CheopsProjectId);
+            _logger.LogInformation("#cheops #worker R&O rows to sync: {RowCount} (Syvetia Project {SyvetiaProjectId}, Cheops Project {CheopsProjectId})", riskOpportunities.Count, messageParticulars.SyvetiaProjectId, messageParticulars.CheopsProjectId);
 
-            var cheopsCostsByKey = costDetailList
+            var riskOpportunitiesByPeriod = riskOpportunities
                 .GroupBy(item => item.Period)
                 .ToDictionary(group => group.Key, group => group.ToList());
 
-            foreach (var item in cheopsCostsByKey)
+            foreach (var item in riskOpportunitiesByPeriod)
             {
-                var cutOfReportDate = GetCutoffDateFromPeriod(item.Key);
+                var cutOffDate = GetCutoffDateFromPeriod(item.Key);
 
                 RiskOppSyncModel msg = new()
                 {
-                    AsAtDate = cutOfReportDate,
+                    AsAtDate = cutOffDate,
                     ProjectId = messageParticulars.SyvetiaProjectId,
                     Updates = new List<RiskOppItemModel>()
                 };
@@ -522,7 +521,7 @@ namespace CheopsWorkerService.Services
                     }
                 }
 
-                await _syvetiaService.PushRiskOpportunites(msg);
+                await _syvetiaService.PushRiskOpportunities(msg);
             }
         }
 

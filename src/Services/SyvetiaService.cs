@@ -134,7 +134,7 @@ namespace CheopsWorkerService.Services
             }
         }
 
-        public async Task PushRiskOpportunites(RiskOppSyncModel model)
+        public async Task PushRiskOpportunities(RiskOppSyncModel model)
         {
             if (model.Updates.Count > 0)
             {
