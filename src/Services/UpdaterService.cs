@@ -19,19 +19,19 @@ namespace CheopsWorkerService.Services
         /// </summary>
         public bool CheckForUpdates()
         {
-            ProcessStartInfo p = new ProcessStartInfo();
-            p.CreateNoWindow = false;
-            p.UseShellExecute = false;
-            p.FileName = "wyUpdate.exe";
-            p.WindowStyle = ProcessWindowStyle.Hidden;
-            p.Arguments = "/quickcheck /justcheck /noerr";
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.CreateNoWindow = false;
+            startInfo.UseShellExecute = false;
+            startInfo.FileName = "wyUpdate.exe";
+            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            startInfo.Arguments = "/quickcheck /justcheck /noerr";
             // Process.Start throws if the executable is not found, so that case raises an
             // exception rather than returning false.
-            using (Process x = Process.Start(p))
+            using (Process process = Process.Start(startInfo))
             {
-                x.WaitForExit();
+                process.WaitForExit();
 
-                switch (x.ExitCode)
+                switch (process.ExitCode)
                 {
                     case 0: //no update avaialble
                         return false;
@@ -48,15 +48,15 @@ namespace CheopsWorkerService.Services
         public void LaunchUpdater()
         {
             _logger.LogInformation("Starting update");
-            ProcessStartInfo p = new ProcessStartInfo();
-            p.CreateNoWindow = false;
-            p.UseShellExecute = false;
-            p.FileName = "wyUpdate.exe";
-            p.WindowStyle = ProcessWindowStyle.Hidden;
-            p.Arguments = "/fromservice";
-            using (Process x = Process.Start(p))
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.CreateNoWindow = false;
+            startInfo.UseShellExecute = false;
+            startInfo.FileName = "wyUpdate.exe";
+            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            startInfo.Arguments = "/fromservice";
+            using (Process process = Process.Start(startInfo))
             {
-                x.WaitForExit();
+                process.WaitForExit();
             }
         }
     }
