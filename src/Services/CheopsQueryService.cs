@@ -253,8 +253,7 @@ namespace CheopsWorkerService.Services
                 var reportNos = new List<string>();
                 if (lastSyncDate != null)
                 {
-                    DateTime? filterDate = null;
-                    filterDate = lastSyncDate.Value.AddMonths(-2);
+                    DateTime? filterDate = lastSyncDate.Value.AddMonths(-2);
                     var filterUpdatedRecordsQuery = @"SELECT DISTINCT Period FROM [dbo].[vwOA_RO$Type_Risk_Or_Opportunity]
 					WHERE Project = @projectId";
 
