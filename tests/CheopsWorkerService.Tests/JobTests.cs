@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace CheopsWorkerService.Tests
 {
-    /// <summary>One test a job (../shared/PLAN.md), each through a request sent to the bus.</summary>
+    /// <summary>One test for each of the service's jobs, each through a request sent to the bus.</summary>
     [Collection(nameof(ServiceFixture))]
     public class JobTests(ServiceFixture service)
     {
